@@ -114,7 +114,20 @@ namespace AlsaTia.FotoWeb
       userName = null;
       remainingTime = TimeSpan.FromSeconds(0);
 
-      string decodedToken = Utf8ByteArrayToString(Convert.FromBase64String(token));
+      byte[] tokenBytes;
+      try
+      {
+        tokenBytes = Convert.FromBase64String(token);
+      }
+      catch (FormatException)
+      {
+        return false;
+      }
+      string decodedToken = Utf8ByteArrayToString(tokenBytes);
+
+      int macStart = decodedToken.LastIndexOf(";m=");
+      if (macStart < 0 || macStart + 3 == decodedToken.Length)
+        return false;
 
       string data = decodedToken.Substring(0, decodedToken.LastIndexOf(";m=")+1);
       string mac  = decodedToken.Substring(decodedToken.LastIndexOf(";m=")+3);
