@@ -175,7 +175,7 @@ namespace AlsaTia.FotoWeb
     {
       data += "es=" + _es;
       byte[] utf8Data =  StringAsUtf8ByteArray(data);
-      MD5 md5Summer = new MD5CryptoServiceProvider();
+      using MD5 md5Summer = new MD5CryptoServiceProvider();
 
       byte[] md5Sum = md5Summer.ComputeHash(utf8Data);
       return Convert.ToBase64String(md5Sum);
