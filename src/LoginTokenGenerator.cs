@@ -129,8 +129,8 @@ namespace AlsaTia.FotoWeb
       if (macStart < 0 || macStart + 3 == decodedToken.Length)
         return false;
 
-      string data = decodedToken.Substring(0, decodedToken.LastIndexOf(";m=")+1);
-      string mac  = decodedToken.Substring(decodedToken.LastIndexOf(";m=")+3);
+      string data = decodedToken.Substring(0, macStart+1);
+      string mac  = decodedToken.Substring(macStart+3);
       mac = mac.Substring(0, mac.Length-1);
 
       if (mac != (CreateStringMac(data)))
