@@ -24,8 +24,8 @@ namespace AlsaTia.FotoWeb
     /// of the data in the login token.</param>
     public LoginTokenGenerator(string encryptionSecret)
     {
-      _es = encryptionSecret;
-      _vp = TimeSpan.FromMinutes(30);
+      _encryptionSecret = encryptionSecret;
+      _validityPeriod = TimeSpan.FromMinutes(30);
     }
 
     /// <summary>
@@ -38,11 +38,11 @@ namespace AlsaTia.FotoWeb
     {
       get
       {
-        return _vp;
+        return _validityPeriod;
       }
       set
       {
-        _vp = value;
+        _validityPeriod = value;
       }
     }
 
@@ -67,11 +67,11 @@ namespace AlsaTia.FotoWeb
     {
       get
       {
-        return _es;
+        return _encryptionSecret;
       }
       set
       {
-        _es = value;
+        _encryptionSecret = value;
       }
     }
 
@@ -84,7 +84,7 @@ namespace AlsaTia.FotoWeb
     public string CreateLoginToken(string username) 
     {
       DateTime start = DateTime.UtcNow;
-      DateTime end =  start + _vp;
+      DateTime end =  start + _validityPeriod;
 
       string data = string.Format("s={0};e={1};w={2};u={3};",
         ToUniversalDateTimeString(start),
@@ -173,7 +173,7 @@ namespace AlsaTia.FotoWeb
 
     private string CreateStringMac(string data) 
     {
-      data += "es=" + _es;
+      data += "es=" + _encryptionSecret;
       byte[] utf8Data =  StringAsUtf8ByteArray(data);
       using MD5 md5Summer = new MD5CryptoServiceProvider();
 
@@ -199,9 +199,9 @@ namespace AlsaTia.FotoWeb
       return sr.ReadToEnd();
     }
 
-    private TimeSpan _vp;
+    private TimeSpan _validityPeriod;
     private bool _useForWidgets;
-    private string _es;
+    private string _encryptionSecret;
 
     #endregion
 
