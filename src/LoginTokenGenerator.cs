@@ -112,7 +112,7 @@ namespace AlsaTia.FotoWeb
     public bool DecodeLoginToken(string token, out string userName, out TimeSpan remainingTime) 
     {
       userName = null;
-      remainingTime = TimeSpan.FromSeconds(0);
+      remainingTime = TimeSpan.Zero;
 
       byte[] tokenBytes;
       try
